@@ -8,7 +8,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 {
     /// <summary>
     /// Frames a received byte stream into messages: each starts with a fixed marker, is followed by
-    /// an 18-byte header carrying the body length under key 9, and then the body.
+    /// a 19-byte header carrying the body length under key 9, and then the body.
     /// </summary>
     public class SessionClient : AppClient
     {
@@ -25,7 +25,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         {
             int msgLeng, msgStart, msgEnd;
             string msg, decoding;
-            int headerLeng = 18, msgClipLength = -1;
+            int headerLeng = 19, msgClipLength = -1;
             // New bytes are appended to whatever was left over from earlier calls, so a message
             // split across receives is rejoined here.
             inMessageBuffer.Write(buffer, 0, buffer.Length);
@@ -37,7 +37,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
             foreach (var start in msgStarts)
             {
-                //最小的内容是18位
+                //最小的内容是19位
                 msgStart = start; msgEnd = start + headerLeng; if (msgEnd > msgLeng) break;
                 msg = Encoding.GetEncoding("big5").GetString(msgBytes, start, headerLeng);
 

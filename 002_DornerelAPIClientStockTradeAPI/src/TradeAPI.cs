@@ -630,10 +630,10 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                             excReport.Symbol = MsgHelper.GetAttribute(sRET, 55);
                             excReport.TransactTime = CTHelper.ToTransactionTime(MsgHelper.GetAttribute(sRET, 60));
                             excReport.CT_TransactionTime = CTHelper.ToCT_TransactionTime(MsgHelper.GetAttribute(sRET, 60));
-                            excReport.DayTrade = (MsgHelper.GetAttribute(sRET, 20003) == "Y") ? StatusCode.DayTrade.Yes : StatusCode.DayTrade.No;
+                            excReport.DayTrade = (MsgHelper.GetAttribute(sRET, 20003) == "Y") ? StatusCode.DayTrade.Enable : StatusCode.DayTrade.Unable;
                             var origSide = (MsgHelper.GetAttribute(sRET, 54) == "B") ? "買進" : "賣出";
 
-                            excReport.Side = (origSide.Equals("賣出") && excReport.DayTrade == StatusCode.DayTrade.Yes) ? "現賣沖" : origSide;
+                            excReport.Side = (origSide.Equals("賣出") && excReport.DayTrade == StatusCode.DayTrade.Enable) ? "現賣沖" : origSide;
 
                             switch (MsgHelper.GetAttribute(sRET, 150))
                             {
@@ -1045,7 +1045,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
             //設定價格特殊條件
             string strOrdSpecPrice = "";
             //設定當沖
-            string strDayTrade = (DTrade == StatusCode.DayTrade.Yes) ? "Y" : "N";
+            string strDayTrade = (DTrade == StatusCode.DayTrade.Enable) ? "Y" : "N";
             //設定測試變數
             string verify_tag = "";
 
@@ -1569,7 +1569,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
             //設定價格特殊條件
             string strOrdSpecPrice = "";
             //設定當沖
-            string strDayTrade = (DTrade == StatusCode.DayTrade.Yes) ? "Y" : "N";
+            string strDayTrade = (DTrade == StatusCode.DayTrade.Enable) ? "Y" : "N";
             //設定測試變數
             string verify_tag = "";
 

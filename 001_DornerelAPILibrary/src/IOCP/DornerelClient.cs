@@ -22,10 +22,10 @@ namespace Dornerel.API.Library.IOCP
 
         public override void HandleReceive(byte[] buffer)
         {
-            //2017-10-27 因電文結構有修改,開始字串為8字，但加上長度值及SOH共18個位元組,
+            //2017-10-27 因電文結構有修改,開始字串8=Dornerels| 12字，加上9=及5位長度值共19個位元組
             int messageTotalCount, endIndex, jumpBytes;
             string headerMsg, bodyMsg, onMsg;
-            int headerLenth = 18, lastEndIndex = -1;
+            int headerLenth = 19, lastEndIndex = -1;
             inMessageBuffer.Write(buffer, 0, buffer.Length);
             byte[] inMsgBytes = inMessageBuffer.ToArray();  //將MemoryStream所有資料放到陣列
             messageTotalCount = inMsgBytes.Length;  //要處理的byte陣列總長度
@@ -54,7 +54,7 @@ namespace Dornerel.API.Library.IOCP
                     // is skipped, and the next start offset is tried.
                     continue;
                 }
-                //jumpBytes => 已累積可要處理的byte已探訪到的Header(18)及payload部份的位置值。
+                //jumpBytes => 已累積可要處理的byte已探訪到的Header(19)及payload部份的位置值。
                 jumpBytes = endIndex + len;
                 //驗證條件:若已累積的jumpBytes大於該回合要處理的byte的陣列總長度
                 if (jumpBytes > messageTotalCount)
