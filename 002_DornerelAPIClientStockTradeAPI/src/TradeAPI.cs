@@ -266,6 +266,9 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 Push_Decryptor = InitDecryptor;
                 Order_Encryptor = InitEncryptor;
                 Order_Decryptor = InitDecryptor;
+
+                //連線主機
+                ConnectGWWithoutTrade();
             }
             else
             {

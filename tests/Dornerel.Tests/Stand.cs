@@ -1,0 +1,53 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Dornerel.Stubs.Servers;
+
+namespace Dornerel.Tests
+{
+    /// <summary>
+    /// The stand-in servers, started once for the whole test run.
+    /// </summary>
+    static class Stand
+    {
+        static readonly Lazy<ServerHost> host = new Lazy<ServerHost>(() => new ServerHost());
+
+        public static ServerHost Host => host.Value;
+    }
+
+    /// <summary>
+    /// A test user's own certificate (CN=id, OU=DORNERELS, with its private key) in the current user's
+    /// My store, removed again on Dispose.
+    /// </summary>
+    sealed class TestCertificate : IDisposable
+    {
+        readonly X509Certificate2 cert;
+
+        public TestCertificate(string id, DateTimeOffset notBefore, DateTimeOffset notAfter)
+        {
+            using (var rsa = RSA.Create(2048))
+            {
+                var request = new CertificateRequest($"CN={id}, OU=DORNERELS", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                using (var created = request.CreateSelfSigned(notBefore, notAfter))
+                    cert = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.Exportable);
+            }
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(cert);
+            }
+        }
+
+        public static TestCertificate Valid(string id) => new TestCertificate(id, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+
+        public void Dispose()
+        {
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(cert);
+            }
+            cert.Dispose();
+        }
+    }
+}
