@@ -1,4 +1,4 @@
-// Stand-in data for the servers in stubs/Servers: the users of users.json.
+// Stand-in data for the servers in stubs/Servers: the users of users.json and the gateway's ports.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -45,12 +45,19 @@ namespace Dornerel.Stubs.Servers
     public class Users
     {
         public List<User> All { get; set; } = new List<User>();
+        public int GatewayOrderPort { get; set; }
+        public int GatewayPushPort { get; set; }
 
         public static Users Load(string path)
         {
             var doc = JsonDocument.Parse(File.ReadAllText(path));
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            var users = new Users();
+            var gateway = doc.RootElement.GetProperty("gateway");
+            var users = new Users
+            {
+                GatewayOrderPort = gateway.GetProperty("orderPort").GetInt32(),
+                GatewayPushPort = gateway.GetProperty("pushPort").GetInt32(),
+            };
             foreach (var u in doc.RootElement.GetProperty("users").EnumerateArray())
             {
                 var user = u.Deserialize<User>(options);

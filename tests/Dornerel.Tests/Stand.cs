@@ -51,3 +51,58 @@ namespace Dornerel.Tests
         }
     }
 }
+
+namespace Dornerel.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Threading;
+    using Dornerel.API.Client.Stock.TradeAPI;
+    using Dornerel.API.Client.Stock.TradeAPI.RetunClass;
+    using Xunit;
+
+    /// <summary>
+    /// Every event a TradeAPI raises, with bounded waits for the one a test expects.
+    /// </summary>
+    sealed class Recorder
+    {
+        readonly List<object> events = new List<object>();
+
+        public Recorder(TradeAPI api)
+        {
+            api.SocketStatusEvent += (way, msg) => Add($"{way}:{msg}");
+            api.GeneralEvent += Add;
+            api.BulletinEvent += Add;
+            api.OrderReportEvent += (result, msg) => Add(result);
+        }
+
+        void Add(object e)
+        {
+            lock (events)
+            {
+                events.Add(e);
+                Monitor.PulseAll(events);
+            }
+        }
+
+        public T Wait<T>(Func<T, bool> match)
+        {
+            var until = DateTime.Now.AddSeconds(5);
+            lock (events)
+            {
+                while (true)
+                {
+                    var found = events.OfType<T>().FirstOrDefault(match);
+                    if (found != null) return found;
+                    var left = until - DateTime.Now;
+                    Assert.True(left > TimeSpan.Zero, $"no such event; seen: {string.Join(" / ", events)}");
+                    Monitor.Wait(events, left);
+                }
+            }
+        }
+
+        public string Wait(string text) => Wait<string>(e => e.Contains(text));
+
+        public OrderResult Report(Func<ExecutionReport, bool> match) => Wait<OrderResult>(r => r.ExcReport != null && match(r.ExcReport));
+    }
+}
