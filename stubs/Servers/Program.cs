@@ -9,6 +9,8 @@ namespace Dornerel.Stubs.Servers
     {
         public static void Main(string[] args)
         {
+            // The gateway numbers orders with NetNoHelper2, which keeps NetNo.xml in the working directory.
+            System.IO.Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             int sqlPort = args.Length > 1 && args[0] == "--sql-port" ? int.Parse(args[1]) : 1433;
             using (var host = new ServerHost(null, sqlPort))
             {
