@@ -15,16 +15,12 @@ namespace Dornerel.SDK.Utility
             var dt = new DataTable();
             try
             {
-                using (var conn = new SqlConnection(connString))
-                using (var cmd = new SqlCommand(cmdText, conn))
+                Run(dbName, cmdText, connString, parameters, cmd =>
                 {
-                    cmd.Parameters.AddRange(parameters);
-                    DornerelLogger.Logger.Debug($"[{dbName}] SQLCommand={GetSqlCmdStringWithParam(cmd)}");
-                    conn.Open();
                     using (var reader = cmd.ExecuteReader())
                         dt.Load(reader);
-                    cmd.Parameters.Clear();
-                }
+                    return 0;
+                });
             }
             catch (Exception ex)
             {
@@ -37,21 +33,31 @@ namespace Dornerel.SDK.Utility
         {
             try
             {
-                using (var conn = new SqlConnection(connString))
-                using (var cmd = new SqlCommand(cmdText, conn))
-                {
-                    cmd.Parameters.AddRange(parameters);
-                    DornerelLogger.Logger.Debug($"[{dbName}] SQLCommand={GetSqlCmdStringWithParam(cmd)}");
-                    conn.Open();
-                    int rows = cmd.ExecuteNonQuery();
-                    cmd.Parameters.Clear();
-                    return rows;
-                }
+                return Run(dbName, cmdText, connString, parameters, cmd => cmd.ExecuteNonQuery());
             }
             catch (Exception ex)
             {
                 errMsg = ex.Message;
                 return -1;
+            }
+        }
+
+        static T Run<T>(string dbName, string cmdText, string connString, SqlParameter[] parameters, Func<SqlCommand, T> run)
+        {
+            using (var conn = new SqlConnection(connString))
+            using (var cmd = new SqlCommand(cmdText, conn))
+            {
+                cmd.Parameters.AddRange(parameters);
+                DornerelLogger.Logger.Debug($"[{dbName}] SQLCommand={GetSqlCmdStringWithParam(cmd)}");
+                conn.Open();
+                try
+                {
+                    return run(cmd);
+                }
+                finally
+                {
+                    cmd.Parameters.Clear();
+                }
             }
         }
 
