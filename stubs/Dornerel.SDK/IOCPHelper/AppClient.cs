@@ -1,9 +1,9 @@
 // Stand-in for the maker's Dornerel.SDK.IOCPHelper.AppClient (no registry serves it): a plain TCP client
-// that connects, hands every read to HandleReceive and sends big5 text.
+// that connects, hands every read to HandleReceive and sends big5 text (the subclasses' assemblies
+// register big5).
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 
@@ -34,12 +34,6 @@ namespace Dornerel.SDK.IOCPHelper
         public ConnectState ClientConnectState { get; private set; } = ConnectState.Disconnected;
 
         public bool NoDelay { get; set; }
-
-        [ModuleInitializer]
-        internal static void RegisterCodePages()
-        {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
 
         protected AppClient(DnsEndPoint endPoint, bool keepAlive)
         {
