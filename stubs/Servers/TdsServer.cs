@@ -81,7 +81,7 @@ namespace Dornerel.Stubs.Servers
                         {
                             case 0x12: Send(stream, PreLoginReply(), packetSize); break;
                             case 0x10: Send(stream, LoginReply(), packetSize); packetSize = 8000; break;
-                            case 0x01: Send(stream, Execute(Encoding.Unicode.GetString(payload, Headers(payload), payload.Length - Headers(payload)), new List<(string, string)>(), false), packetSize); break;
+                            case 0x01: Send(stream, Batch(payload), packetSize); break;
                             case 0x03: Send(stream, Rpc(payload), packetSize); break;
                             case 0x06: Send(stream, DoneToken(Done, 0x20, 0), packetSize); break;
                             default: return;
@@ -162,6 +162,15 @@ namespace Dornerel.Stubs.Servers
                 .BVarChar(name).Bytes(new byte[] { 15, 0, 0, 0 });
             tokens.Bytes(DoneToken(Done, 0, 0));
             return tokens.ToArray();
+        }
+
+        /// <summary>
+        /// SQL batch: ALL_HEADERS, then the text.
+        /// </summary>
+        byte[] Batch(byte[] payload)
+        {
+            int headers = Headers(payload);
+            return Execute(Encoding.Unicode.GetString(payload, headers, payload.Length - headers), new List<(string, string)>(), false);
         }
 
         /// <summary>

@@ -1,7 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using Dornerel.API.Client.Stock.TradeAPI;
+using Dornerel.API.Client.Stock.TradeAPI.RetunClass;
 using Dornerel.Stubs.Servers;
+using Xunit;
 
 namespace Dornerel.Tests
 {
@@ -50,16 +56,6 @@ namespace Dornerel.Tests
             cert.Dispose();
         }
     }
-}
-
-namespace Dornerel.Tests
-{
-    using System.Collections.Generic;
-    using System.Linq;
-    using System.Threading;
-    using Dornerel.API.Client.Stock.TradeAPI;
-    using Dornerel.API.Client.Stock.TradeAPI.RetunClass;
-    using Xunit;
 
     /// <summary>
     /// Every event a TradeAPI raises, with bounded waits for the one a test expects.
