@@ -94,16 +94,15 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
         public bool Login(string id, string password, string ip, out string m_rtnMsg)
         {
-            g_isWithoutTrade = false;
-            //物件初始化
-            g_dicCusAccountInfo = new ConcurrentDictionary<string, List<string>>();
-            OrderMsgComposeLock = new object();
-
             bool isLogin = false;
             string strPWD = "";
             m_rtnMsg = "成功";
             if (!g_IsLogin)
             {
+                g_isWithoutTrade = false;
+                //物件初始化
+                g_dicCusAccountInfo = new ConcurrentDictionary<string, List<string>>();
+                OrderMsgComposeLock = new object();
                 //登入開始
                 DornerelLogger.Logger.Info($"=========================================");
                 DornerelLogger.Logger.Info($"[Login]-使用者:{id} 進行登入");
@@ -195,17 +194,16 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
         public bool LoginWithoutTrade(string id, string password, string ip, out string m_rtnMsg)
         {
-            g_isWithoutTrade = true;
-            g_isVerifyMode = true;
-            //物件初始化
-            g_dicCusAccountInfo = new ConcurrentDictionary<string, List<string>>();
-            OrderMsgComposeLock = new object();
-
             bool isLogin = false;
             string strPWD = "";
             m_rtnMsg = "成功";
             if (!g_IsLogin)
             {
+                g_isWithoutTrade = true;
+                g_isVerifyMode = true;
+                //物件初始化
+                g_dicCusAccountInfo = new ConcurrentDictionary<string, List<string>>();
+                OrderMsgComposeLock = new object();
                 //登入開始
                 DornerelLogger.Logger.Info($"=========================================");
                 DornerelLogger.Logger.Info($"[Login]-使用者:{id} 進行登入");

@@ -22,6 +22,8 @@ namespace Dornerel.Tests
             var api = new TradeAPI();
             using (TestCertificate.Valid("A123456789"))
                 Assert.True(api.Login("A123456789", "pass1234", "127.0.0.1", out string msg), msg);
+            Assert.False(api.Login("A123456789", "pass1234", "127.0.0.1", out string again));
+            Assert.Equal("重複登入", again);
             var info = api.QAccountsInfo();
             Assert.Equal(0, info.StatusCode);
             Assert.Equal(new[] { "A,1234567,王小明" }, info.Deatils);
