@@ -37,6 +37,8 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
             foreach (var start in msgStarts)
             {
+                // A start inside a message already delivered is part of its body.
+                if (start < msgClipLength) continue;
                 //最小的内容是19位
                 msgStart = start; msgEnd = start + headerLeng; if (msgEnd > msgLeng) break;
                 msg = Encoding.GetEncoding("big5").GetString(msgBytes, start, headerLeng);

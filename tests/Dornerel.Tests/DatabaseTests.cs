@@ -71,6 +71,10 @@ namespace Dornerel.Tests
             Assert.Equal("F,H123456789,周七,F03,6666666,,NY", FLogin(LoginMsg("G123456789", "futures2")));
             LoginVerifyHelper.CusLoginTime.Clear();
             Assert.Equal("F,H123456789,周七,F03,6666666,,N,Y", FLogin(LoginMsg("G123456789", "futures2", (58, "2.0"))));
+            LoginVerifyHelper.CusLoginTime.Clear();
+            Assert.Equal("F,H123456789,周七,F03,6666666,,NY", FLogin(LoginMsg("G123456789", "futures2", (58, "2"))));
+            LoginVerifyHelper.CusLoginTime.Clear();
+            Assert.Equal("密碼錯誤", FLogin(LoginMsg("G123456789", "wrong")));
 
             LoginVerifyHelper.CusLoginTime.Clear();
             Assert.Equal("F,F123456789,趙六,F01", FLogin(LoginMsg("F123456789", "futures1", (556, "Y"), (557, "F01"), (558, "8888888"))));
@@ -90,6 +94,15 @@ namespace Dornerel.Tests
             Assert.True(logined);
             Assert.Equal(8, ordLimit);
             Assert.Equal(1, LoginVerifyHelper.ConnNumDic["F1234567898888881"]);
+            LoginVerifyHelper.CusLoginTime.Clear();
+            msg[58] = "2";
+            Assert.Equal("FF,F123456789,趙六,F01,8888881", LoginVerifyHelper.FF_Login(msg, Url, Sql, "guid", ref code, ref idno, ref sub, ref ordLimit, ref logined));
+            LoginVerifyHelper.CusLoginTime.Clear();
+            Assert.Equal("登入次數超過上限: 2 次", LoginVerifyHelper.FF_Login(msg, Url, Sql, "guid", ref code, ref idno, ref sub, ref ordLimit, ref logined));
+
+            LoginVerifyHelper.CusLoginTime.Clear();
+            var own = LoginMsg("F123456789", "futures1", (58, "2"));
+            Assert.Equal("F,F123456789,趙六,F01,8888888", LoginVerifyHelper.FF_Login(own, Url, Sql, "guid", ref code, ref idno, ref sub, ref ordLimit, ref logined));
 
             LoginVerifyHelper.CusLoginTime.Clear();
             msg[20048] = "0000000";

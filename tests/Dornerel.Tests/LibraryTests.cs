@@ -100,6 +100,7 @@ namespace Dornerel.Tests
             Assert.Equal("127.0.0.1", dic[20000]);
             Assert.Equal("0", dic[59]);
             Assert.Equal(Encoding.GetEncoding("big5").GetByteCount(replaced) - 19, int.Parse(dic[9]));
+            Assert.Equal("CL", MsgHelper.ParseMessageToDic(MsgHelper.ReplaceMsg(order + "|20011=CL", "AA0001", "127.0.0.1"))[20011]);
 
             Assert.True(MsgHelper.CheckRecoverMsg(MsgHelper.ParseMessageToDic(MsgHelper.ComposeRequestRecoverMsg("A", "1234567"))));
             Assert.False(MsgHelper.CheckRecoverMsg(MsgHelper.ParseMessageToDic(MsgHelper.ComposeRecoverMsg("1", "1"))));
@@ -224,23 +225,27 @@ namespace Dornerel.Tests
         public void NetNumbersAdvanceAndTakeTheNextBlockFromTheCheckpoint()
         {
             string prev = NetNoHelper2.GetNetNo();
-            for (int i = 0; i <= 3844; i++)
+            for (int i = 0; i <= 3844 && prev.Substring(2) != NetNoHelper2.MaxCurrentBlock(prev.Substring(2)); i++)
             {
                 string next = NetNoHelper2.GetNetNo();
-                Assert.Equal(prev.Substring(0, 2), next.Substring(0, 2));
-                if (NetNoHelper2.ToDec(next.Substring(2)) == NetNoHelper2.ToDec(prev.Substring(2)) + 1)
-                {
-                    prev = next;
-                    continue;
-                }
-                Assert.Equal(NetNoHelper2.MaxCurrentBlock(prev.Substring(2)), prev.Substring(2));
-                Assert.Equal(NetNoHelper2.NextBlock(prev.Substring(2)), next.Substring(2));
-                var doc = new XmlDocument();
-                doc.Load("NetNo.xml");
-                Assert.Equal(next.Substring(0, 2) + NetNoHelper2.NextBlock(next.Substring(2)), doc.SelectSingleNode("//SNetNo").InnerText);
-                return;
+                Assert.Equal(prev.Substring(0, 2) + NetNoHelper2.Add(prev.Substring(2), 1), next);
+                prev = next;
             }
-            Assert.Fail("no block edge crossed");
+            // The next block is read from the file: without it no number is handed out.
+            File.Move("NetNo.xml", "NetNo.away");
+            try
+            {
+                Assert.Throws<InvalidOperationException>(() => NetNoHelper2.GetNetNo());
+            }
+            finally
+            {
+                File.Move("NetNo.away", "NetNo.xml");
+            }
+            string first = NetNoHelper2.GetNetNo();
+            Assert.Equal(prev.Substring(0, 2) + NetNoHelper2.NextBlock(prev.Substring(2)), first);
+            var doc = new XmlDocument();
+            doc.Load("NetNo.xml");
+            Assert.Equal(first.Substring(0, 2) + NetNoHelper2.NextBlock(first.Substring(2)), doc.SelectSingleNode("//SNetNo").InnerText);
         }
 
         [Fact]

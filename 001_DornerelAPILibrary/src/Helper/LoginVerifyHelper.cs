@@ -167,14 +167,13 @@ namespace Dornerel.API.Library.Helper
                 RtnCode = ServiceHelper.SYS_Login(ServiceUrl, strIDNO, PWD, "F", out Msg);
 
                 //回傳多子帳號
-                if (MultiFlag == "Y")
+                if (RtnCode == "000" && MultiFlag == "Y")
                 {
                     Msg = "";
                     //重新查詢多帳號
                     DataTable mulTbl = AccessDBHelper.Query_MultiAccount(SqlConnString, "F", strIDNO, ref strErrCode);
-                    // Version 2.x clients get extra trailing fields per account line; Substring(0,
-                    // 2) throws if Version is a single character.
-                    if (Version != "" && Version.Substring(0, 2) == "2.")
+                    // Version 2.x clients get extra trailing fields per account line.
+                    if (Version != "" && Version.StartsWith("2."))
                     {
                         foreach (DataRow row in mulTbl.Rows)
                         {
@@ -199,7 +198,7 @@ namespace Dornerel.API.Library.Helper
                     // trailing separator.
                     Msg = Msg.TrimEnd('\n');
                 }
-                else if (Version != "" && Version.Substring(0, 2) == "2.")
+                else if (RtnCode == "000" && Version != "" && Version.StartsWith("2."))
                 {
                     string TempMsg = "";
                     //為了回傳custField，整理原先格式
@@ -314,10 +313,9 @@ namespace Dornerel.API.Library.Helper
                     int intConnLimit = int.Parse(dt.Rows[0][1].ToString());
                     custField = dt.Rows[0][2].ToString();
 
-                    // The limit is checked against the parent ID's count, but a success is
-                    // recorded under IDNO plus SubCSEQ, so subaccount logins never raise the count
-                    // checked here.
-                    if (ConnNumDic.ContainsKey(strIDNO) && ConnNumDic[strIDNO] + 1 > intConnLimit)
+                    // The subaccount's own limit, against its logins, which are counted under IDNO
+                    // plus SubCSEQ.
+                    if (ConnNumDic.ContainsKey(strIDNO + SubCSEQ) && ConnNumDic[strIDNO + SubCSEQ] + 1 > intConnLimit)
                     {
                         return string.Format("登入次數超過上限: {0} 次", intConnLimit);
                     }
@@ -379,12 +377,12 @@ namespace Dornerel.API.Library.Helper
                     RtnCode = ServiceHelper.SYS_Login(ServiceUrl, strIDNO, PWD, "F", out Msg);
 
                     //回傳多子帳號
-                    if (MultiFlag == "Y")
+                    if (RtnCode == "000" && MultiFlag == "Y")
                     {
                         Msg = "";
                         //重新查詢多帳號
                         DataTable mulTbl = AccessDBHelper.Query_MultiAccount(SqlConnString, "FF", strIDNO, ref strErrCode);
-                        if (Version != "" && Version.Substring(0, 2) == "2.")
+                        if (Version != "" && Version.StartsWith("2."))
                         {
                             foreach (DataRow row in mulTbl.Rows)
                             {
@@ -411,7 +409,7 @@ namespace Dornerel.API.Library.Helper
                         }
                         Msg = Msg.TrimEnd('\n');
                     }
-                    else if (Version != "" && Version.Substring(0, 2) == "2.")
+                    else if (RtnCode == "000" && Version != "" && Version.StartsWith("2."))
                     {
                         string TempMsg = "";
                         //為了回傳custField，整理原先格式
@@ -458,16 +456,7 @@ namespace Dornerel.API.Library.Helper
         /// </summary>
         private static void CheckCusConnNum(string IDNO)
         {
-            // ContainsKey followed by indexer update is not atomic, so concurrent logins for the
-            // same ID can lose an increment.
-            if (ConnNumDic.ContainsKey(IDNO))
-            {
-                ConnNumDic[IDNO] = ConnNumDic[IDNO] + 1;
-            }
-            else
-            {
-                ConnNumDic.GetOrAdd(IDNO, 1);
-            }
+            ConnNumDic.AddOrUpdate(IDNO, 1, (key, count) => count + 1);
         }
 
         /// <summary>

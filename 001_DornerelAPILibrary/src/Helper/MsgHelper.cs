@@ -34,7 +34,7 @@ namespace Dornerel.API.Library.Helper
 
                     if (!UInt32.TryParse(datas[0], out thisTag)) continue;
 
-                    dicMsg.Add(thisTag, datas[1]);
+                    dicMsg.TryAdd(thisTag, datas[1]);
                 }
             }
             catch (Exception ee)
@@ -262,14 +262,14 @@ namespace Dornerel.API.Library.Helper
                 return false;
             }
 
-            ushort _qty = 0;
-            if (!UInt16.TryParse(qty, out _qty))
+            uint _qty = 0;
+            if (!UInt32.TryParse(qty, out _qty))
             {
                 ErrMsg = "委託數量錯誤: 非數值格式";
                 return false;
             }
 
-            if (StopPx != "" && price != "0")
+            if (!string.IsNullOrEmpty(StopPx) && price != "0")
             {
                 ErrMsg = "價格註記錯誤: 非限價不用帶價格";
                 return false;
@@ -820,8 +820,8 @@ namespace Dornerel.API.Library.Helper
             string fmt = "8=Dornerels|9={0}";
             string strTail = orginMsg.Substring(orginMsg.IndexOf("|35="));
 
-            strTail = strTail.Replace("11=", NetNo);
-            strTail = strTail.Replace("20000=", ClientIP);
+            strTail = strTail.Replace("|11=", "|" + NetNo);
+            strTail = strTail.Replace("|20000=", "|" + ClientIP);
 
             if (strTail.IndexOf("|59=") == -1)
             {

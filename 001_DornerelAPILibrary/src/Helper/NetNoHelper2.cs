@@ -37,10 +37,17 @@ namespace Dornerel.API.Library.Helper
                 {
                     // Loads the saved prefix and counter, then reserves the next block by saving
                     // its start. After a restart, numbers are handed out from the saved point,
-                    // past the block already in use.
-                    ReadData(m_strPath, "S");
+                    // past the block already in use. A file that can't be read or saved hands out
+                    // no number.
+                    if (ReadData(m_strPath, "S") == 0)
+                        throw new InvalidOperationException("網單序號檔讀取失敗: " + m_strPath);
                     m_ChkPoint = NextBlock(m_strROID);
-                    WriteData(ToDec(m_ChkPoint), m_strPath, "S");
+                    if (WriteData(ToDec(m_ChkPoint), m_strPath, "S") == 0)
+                    {
+                        m_strLOID = "";
+                        m_strROID = "";
+                        throw new InvalidOperationException("網單序號檔寫入失敗: " + m_strPath);
+                    }
                 }
             }
             finally
@@ -85,7 +92,10 @@ namespace Dornerel.API.Library.Helper
 
 
 
-        static void WriteData(double nChkPointOid, string strConfigFile, string sType)
+        /// <summary>
+        /// Returns 1 once the checkpoint is saved, 0 on any failure.
+        /// </summary>
+        static int WriteData(double nChkPointOid, string strConfigFile, string sType)
         {
             try
             {
@@ -100,9 +110,11 @@ namespace Dornerel.API.Library.Helper
                     node.InnerText = query;
                 }
                 doc.Save(strConfigFile);
+                return 1;
             }
             catch (Exception)
             {
+                return 0;
             }
         }
 

@@ -157,7 +157,7 @@ namespace Dornerel.API.Library.Helper
                     XmlNode respMsg = xmlDoc.SelectSingleNode("//respmsg");
                     XmlNodeList l = xmlDoc.SelectNodes("//l");
 
-                    if (strVersion != "" && strVersion.Substring(0, 2) == "2.")
+                    if (strVersion != "" && strVersion.StartsWith("2."))
                     {
                         foreach (XmlNode node in l)
                         {

@@ -29,11 +29,12 @@ namespace Dornerel.API.Library.IOCP
             inMessageBuffer.Write(buffer, 0, buffer.Length);
             byte[] inMsgBytes = inMessageBuffer.ToArray();  //將MemoryStream所有資料放到陣列
             messageTotalCount = inMsgBytes.Length;  //要處理的byte陣列總長度
-            // Gives every offset where the start bytes occur, in ascending order. Each offset is
-            // tried as a possible frame start.
+            // Gives every offset where the start bytes occur, in ascending order. Each offset past
+            // the last delivered frame is tried as a possible frame start.
             int[] startIndexArry = ByteArrayHelper.Locate(inMsgBytes, messageStartBytes); //要處理的byte陣列，找到所有指定開始字串的探訪位置放陣列中
             foreach (int startIndex in startIndexArry)
             {
+                if (startIndex < lastEndIndex) continue;
                 endIndex = startIndex + headerLenth; //endIndex => 要處理的byte的頭部電文的結束的探訪位置
                 //終止條件1. 頭部電文的結束的探訪位置大於陣列最後的探訪位置
                 if (endIndex > messageTotalCount)
