@@ -40,7 +40,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         bool g_isWithoutTrade = false;  //是否為無交易登入
 
         //多執行緒鎖
-        static object OrderMsgComposeLock;
+        object OrderMsgComposeLock;
 
         //HBTimer
         System.Timers.Timer _time_Push;
@@ -506,7 +506,12 @@ namespace Dornerel.API.Client.Stock.TradeAPI
             PushClient.OnSendFailMsg += SendToPushClientFail;
             PushClient.DoConnect();
 
-            //委託
+            //委託，先關閉前次登入留下的連線
+            if (SOrderSend != null)
+            {
+                SOrderSend.OnConnectFail -= SOrderSend_ConnectFail;
+                SOrderSend.Dispose();
+            }
             DnsEndPoint orderEndPoint = new DnsEndPoint(g_strConnectGW_IP, g_SOrderSend_Port);
             SOrderSend = new SessionClient(orderEndPoint);
             SOrderSend.NoDelay = true;
@@ -602,6 +607,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                                 DornerelLogger.Logger.Info($"[回報登入驗證]失敗:{Msg}");
                                 PushClient.Dispose();
                                 PushClient = null;
+                                _time_Push?.Stop();
                                 g_IsLogin = false;
                             }
                             GeneralEvent?.Invoke($"[回報登入驗證{status_title}]:{Msg}");
@@ -781,7 +787,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
                             sRET.TryGetValue(20003, out DayTrade);
 
-                            excReport_P.Side = (DayTrade == "Y") ? "現賣沖" : Side;
+                            excReport_P.Side = (DayTrade == "Y" && Side == "賣出") ? "現賣沖" : Side;
                             excReport_P.Price = sRET[44];
 
                             //呼叫事件
@@ -790,8 +796,8 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
                             break;
                         case "C":
-                            BulletinEvent($"公告主旨:{sRET[147]}");
-                            BulletinEvent($"公告內文:{sRET[58]}");
+                            BulletinEvent?.Invoke($"公告主旨:{sRET[147]}");
+                            BulletinEvent?.Invoke($"公告內文:{sRET[58]}");
                             break;
                         default:
                             DornerelLogger.Logger.Error($"收到未知格式Push電文:{strMsg}");
@@ -885,6 +891,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                             DornerelLogger.Logger.Info($"[委託登入驗證]失敗:{Msg}");
                             SOrderSend.Dispose();
                             SOrderSend = null;
+                            _time_SOrd?.Stop();
                             g_IsLogin = false;
                         }
                         GeneralEvent?.Invoke($"[委託登入驗證{status_title}]:{Msg}");

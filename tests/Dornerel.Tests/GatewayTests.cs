@@ -193,11 +193,13 @@ namespace Dornerel.Tests
                     events.Wait("[回報登入驗證成功]");
                     Push(stream, Frame("|35=8|60=20261213-093015123|11=AA0009|41=AA0009|37=W0009|50=A|1=9999999|55=2330|54=S|38=3|44=500|57=0|10001=0|40=2|59=0|20003=Y|150=F|32=2|31=499.5|17=M00001"), "session");
                     Push(stream, Frame("|35=P|11=AA0010|41=AA0010|37=W0010|1=9999999|55=2317|54=S|44=100|20003=Y"), "session");
+                    Push(stream, Frame("|35=P|11=AA0011|41=AA0011|37=W0011|1=9999999|55=2317|54=B|44=100|20003=Y"), "session");
 
                     var fill = events.Report(r => r.ExecType == "F").ExcReport;
                     Assert.Equal(("2", "499.5", "M00001", "現賣沖", "01151213-093015"), (fill.LastQty, fill.LastPx, fill.MatchNo, fill.Side, fill.TransactTime));
                     var p = events.Report(r => r.ExecType == "P");
                     Assert.Equal(("AA0010", "W0010", "2317", "100", "現賣沖"), (p.ClOrdID, p.ExcReport.OrderID, p.ExcReport.Symbol, p.ExcReport.Price, p.ExcReport.Side));
+                    Assert.Equal("買進", events.Wait<OrderResult>(r => r.ClOrdID == "AA0011").ExcReport.Side);
                 }
                 api.Logout();
             }
