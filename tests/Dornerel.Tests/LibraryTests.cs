@@ -231,6 +231,7 @@ namespace Dornerel.Tests
                 Assert.Equal(prev.Substring(0, 2) + NetNoHelper2.Add(prev.Substring(2), 1), next);
                 prev = next;
             }
+            Assert.Equal(NetNoHelper2.MaxCurrentBlock(prev.Substring(2)), prev.Substring(2));
             // The next block is read from the file: without it no number is handed out.
             File.Move("NetNo.xml", "NetNo.away");
             try
