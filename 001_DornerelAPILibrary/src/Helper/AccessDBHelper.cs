@@ -136,7 +136,7 @@ namespace Dornerel.API.Library.Helper
                 {
                         new SqlParameter("@IDNO", IDNO),
                         new SqlParameter("@IP", CusIP),
-                        new SqlParameter("@Type", (MType)),
+                        new SqlParameter("@Type", MType),
                         new SqlParameter("@OrderMsg", OrdMsg)
                     };
                 cmd.Parameters.AddRange(parameters);
@@ -191,7 +191,7 @@ WHERE IDNO = @IDNO";
             SqlParameter[] parameters = { new SqlParameter("@IDNO", IDNO) };
             // The returned status is not checked; only errMsg decides whether the failure is
             // logged and alerted.
-            var status = DBHelper.UpdateData("API", cmdText, sqlConn, parameters, ref errMsg);
+            DBHelper.UpdateData("API", cmdText, sqlConn, parameters, ref errMsg);
             if (errMsg != "")
             {
                 DornerelLogger.Logger.Error($"Update_CusLoginTime Err:{errMsg}");
@@ -213,7 +213,7 @@ WHERE IDNO = @IDNO";
             SqlParameter[] parameters = { new SqlParameter("@IDNO", IDNO),
                                             new SqlParameter("@MType",MType),
                                             new SqlParameter("@Version",Version)};
-            var status = DBHelper.UpdateData("API", cmdUpdate, sqlConn, parameters, ref errMsg);
+            DBHelper.UpdateData("API", cmdUpdate, sqlConn, parameters, ref errMsg);
             if (errMsg != "")
             {
                 DornerelLogger.Logger.Error($"Update_CusLoginVersion Err:{errMsg}");
@@ -351,7 +351,7 @@ SET
 OrderCountToday = OrderCountToday + 1
 WHERE IDNO = @IDNO";
             SqlParameter[] parameters = { new SqlParameter("@IDNO", IDNO) };
-            var status = DBHelper.UpdateData("API", cmdText, sqlConn, parameters, ref errMsg);
+            DBHelper.UpdateData("API", cmdText, sqlConn, parameters, ref errMsg);
             if (errMsg != "")
             {
                 DornerelLogger.Logger.Error($"Update_OrderCountToday Err:{errMsg}");

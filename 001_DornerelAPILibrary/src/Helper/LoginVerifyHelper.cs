@@ -121,7 +121,6 @@ namespace Dornerel.API.Library.Helper
             // below.
             string API_VerType = dicLoginMsg.ContainsKey(555) ? dicLoginMsg[555] : "N"; // MD5加密代號
             string Login2 = dicLoginMsg.ContainsKey(556) ? dicLoginMsg[556] : "N"; // Login2加密代號
-            string result = "";
             string custField = "";          // 可否異動保證金
             string Version = dicLoginMsg.ContainsKey(58) ? dicLoginMsg[58] : "";
             string Msg = "";
@@ -227,18 +226,15 @@ namespace Dornerel.API.Library.Helper
             {
                 // "999" means the service call threw, so the raw message is replaced with a
                 // generic text.
-                string strMsg = (RtnCode == "999") ? "非預期錯誤" : Msg;
-                Msg = strMsg;
-                return strMsg;
+                return (RtnCode == "999") ? "非預期錯誤" : Msg;
             }
 
             RtnCode = "0";
             isLogin = true;
             //紀錄客戶連線次數
             CheckCusConnNum(strIDNO);
-            result = Msg;
 
-            return result;
+            return Msg;
         }
 
         /// <summary>
@@ -255,7 +251,6 @@ namespace Dornerel.API.Library.Helper
         public static string FF_Login(Dictionary<uint, string> dicLoginMsg, string ServiceUrl, string SqlConnString, string SessionGUID,
             ref string RtnCode, ref string strIDNO, ref string strSUBCSEQ, ref int intOrdLimit, ref bool isLogin)
         {
-            string result = "";
             string Msg = "";
             RtnCode = "-1";
 
@@ -434,9 +429,7 @@ namespace Dornerel.API.Library.Helper
 
                 if (RtnCode != "000")
                 {
-                    string strMsg = (RtnCode == "999") ? "非預期錯誤" : Msg;
-                    Msg = strMsg;
-                    return strMsg;
+                    return (RtnCode == "999") ? "非預期錯誤" : Msg;
                 }
 
                 RtnCode = "0";
@@ -446,9 +439,7 @@ namespace Dornerel.API.Library.Helper
 
             }
 
-            result = Msg;
-
-            return result;
+            return Msg;
         }
 
         /// <summary>

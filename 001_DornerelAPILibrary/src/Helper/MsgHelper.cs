@@ -317,9 +317,9 @@ namespace Dornerel.API.Library.Helper
             string OrdQty = dicMsg[38].Trim();//委託數量
             string Price = dicMsg[44].Trim();//委託單價
             string AD_Code = dicMsg[20004].Trim();
-            string OffsetCode = dicMsg[59].Trim();
-            string Sign = dicMsg[77].Trim();
-            string DateTime = dicMsg[60].Trim();//交易日
+            string OrdCondition = dicMsg[59].Trim();
+            string OffsetCode = dicMsg[77].Trim();
+            string TradeDate = dicMsg[60].Trim();//交易日
             string client_IP = dicMsg[20000].Trim();
             string userID = dicMsg[21004].Trim();
 
@@ -405,19 +405,19 @@ namespace Dornerel.API.Library.Helper
                 ErrMsg = "委託價格正負號不是+或-";
                 return false;
             }
-            if (OffsetCode.Length != 1)
+            if (OrdCondition.Length != 1)
             {
                 ErrMsg = "委託條件長度不為1碼";
                 return false;
             }
             #region 沖銷別
-            if (Sign.Length > 1)
+            if (OffsetCode.Length > 1)
             {
                 ErrMsg = "沖銷別長度大於1碼";
                 return false;
             }
             //檢查沖銷別
-            switch (Sign)
+            switch (OffsetCode)
             {
                 case "0": //新倉 (辨識碼:0)
                 case "1": //沖銷 (辨識碼:1)
@@ -429,7 +429,7 @@ namespace Dornerel.API.Library.Helper
                     return false;
             }
             #endregion
-            if (DateTime.Length != 8)
+            if (TradeDate.Length != 8)
             {
                 ErrMsg = "交易日期長度不為8碼";
                 return false;
@@ -631,7 +631,7 @@ namespace Dornerel.API.Library.Helper
                 return false;
             }
             string dPattern = @"^\d{1,6}(\.\d{1,6})?$";
-            if (!System.Text.RegularExpressions.Regex.IsMatch(OrdPrice, dPattern))
+            if (!Regex.IsMatch(OrdPrice, dPattern))
             {
                 ErrMsg = "委託價格式錯誤";
                 return false;
@@ -641,7 +641,7 @@ namespace Dornerel.API.Library.Helper
                 ErrMsg = "限價(分子)不是純數字";
                 return false;
             }
-            if (!System.Text.RegularExpressions.Regex.IsMatch(OrdPrice1, @"^\d{1,2}(\.\d{1,2})?$"))
+            if (!Regex.IsMatch(OrdPrice1, @"^\d{1,2}(\.\d{1,2})?$"))
             {
                 ErrMsg = "限價(分子)格式錯誤";
                 return false;
@@ -662,7 +662,7 @@ namespace Dornerel.API.Library.Helper
                 return false;
             }
             dPattern = @"^\d{1,6}(\.\d{1,6})?$";
-            if (!System.Text.RegularExpressions.Regex.IsMatch(StopPrice, dPattern))
+            if (!Regex.IsMatch(StopPrice, dPattern))
             {
                 ErrMsg = "停損價格式錯誤";
                 return false;
@@ -672,7 +672,7 @@ namespace Dornerel.API.Library.Helper
                 ErrMsg = "停損價(分子)不是純數字";
                 return false;
             }
-            if (!System.Text.RegularExpressions.Regex.IsMatch(StopPrice1, @"^\d{1,2}(\.\d{1,2})?$"))
+            if (!Regex.IsMatch(StopPrice1, @"^\d{1,2}(\.\d{1,2})?$"))
             {
                 ErrMsg = "停損價(分子)格式錯誤";
                 return false;
@@ -910,7 +910,7 @@ namespace Dornerel.API.Library.Helper
             return fmt + strEncryptMessage;
         }
 
-        public static System.Security.Cryptography.ICryptoTransform CreateEncryptor(string key)
+        public static ICryptoTransform CreateEncryptor(string key)
         {
             RijndaelManaged aesAlg = new RijndaelManaged();
 
@@ -926,7 +926,7 @@ namespace Dornerel.API.Library.Helper
             return aesAlg.CreateEncryptor(Key, vector);
         }
 
-        public static System.Security.Cryptography.ICryptoTransform CreateDecryptor(string key)
+        public static ICryptoTransform CreateDecryptor(string key)
         {
             // Declare the RijndaelManaged object
             // used to decrypt the data.
@@ -974,8 +974,8 @@ namespace Dornerel.API.Library.Helper
                 byte[] _buffer = Convert.FromBase64String(cipherText);
                 // to decrypt
 
-                byte[] decryptedFromCSharp2 = Decryptor.TransformFinalBlock(_buffer, 0, _buffer.Length);
-                str = Encoding.Unicode.GetString(decryptedFromCSharp2);
+                byte[] decrypted = Decryptor.TransformFinalBlock(_buffer, 0, _buffer.Length);
+                str = Encoding.Unicode.GetString(decrypted);
             }
             catch (Exception ex)
             {

@@ -31,27 +31,21 @@ namespace Dornerel.API.Library.Helper
 
         public static void InitROID()
         {
-            try
+            if ((m_strLOID == "") || (m_strROID == ""))
             {
-                if ((m_strLOID == "") || (m_strROID == ""))
+                // Loads the saved prefix and counter, then reserves the next block by saving
+                // its start. After a restart, numbers are handed out from the saved point,
+                // past the block already in use. A file that can't be read or saved hands out
+                // no number.
+                if (ReadData(m_strPath, "S") == 0)
+                    throw new InvalidOperationException("網單序號檔讀取失敗: " + m_strPath);
+                m_ChkPoint = NextBlock(m_strROID);
+                if (WriteData(ToDec(m_ChkPoint), m_strPath, "S") == 0)
                 {
-                    // Loads the saved prefix and counter, then reserves the next block by saving
-                    // its start. After a restart, numbers are handed out from the saved point,
-                    // past the block already in use. A file that can't be read or saved hands out
-                    // no number.
-                    if (ReadData(m_strPath, "S") == 0)
-                        throw new InvalidOperationException("網單序號檔讀取失敗: " + m_strPath);
-                    m_ChkPoint = NextBlock(m_strROID);
-                    if (WriteData(ToDec(m_ChkPoint), m_strPath, "S") == 0)
-                    {
-                        m_strLOID = "";
-                        m_strROID = "";
-                        throw new InvalidOperationException("網單序號檔寫入失敗: " + m_strPath);
-                    }
+                    m_strLOID = "";
+                    m_strROID = "";
+                    throw new InvalidOperationException("網單序號檔寫入失敗: " + m_strPath);
                 }
-            }
-            finally
-            {
             }
         }
 
@@ -70,19 +64,17 @@ namespace Dornerel.API.Library.Helper
             {
                 XmlDocument doc = new XmlDocument();
                 doc.Load(strConfigFile);
-                
-                int nFlgCnt = 0;
+
                 if (sType == "S")
                 {
                     XmlNode n = doc.SelectSingleNode("//SNetNo");
                     // The first two characters are the fixed prefix, and the rest is the base-62
                     // counter.
-                    m_strLOID = Convert.ToString(n.InnerText).Substring(0, 2);
-                    m_strROID = Convert.ToString(n.InnerText).Substring(2);
+                    m_strLOID = n.InnerText.Substring(0, 2);
+                    m_strROID = n.InnerText.Substring(2);
                     MAX_SEQNO = MaxCurrentBlock(m_strROID);
                 }
-                if (nFlgCnt == 0)  nFlgCnt++;
-                return nFlgCnt;
+                return 1;
             }
             catch (Exception)
             {
@@ -95,7 +87,7 @@ namespace Dornerel.API.Library.Helper
         /// <summary>
         /// Returns 1 once the checkpoint is saved, 0 on any failure.
         /// </summary>
-        static int WriteData(double nChkPointOid, string strConfigFile, string sType)
+        static int WriteData(int nChkPointOid, string strConfigFile, string sType)
         {
             try
             {
@@ -106,8 +98,7 @@ namespace Dornerel.API.Library.Helper
                 {
                     XmlNode node = doc.SelectSingleNode("//SNetNo");
                     // The checkpoint is saved with the current prefix.
-                    string query = m_strLOID + ToSixTwo(Convert.ToInt32(nChkPointOid));
-                    node.InnerText = query;
+                    node.InnerText = m_strLOID + ToSixTwo(nChkPointOid);
                 }
                 doc.Save(strConfigFile);
                 return 1;

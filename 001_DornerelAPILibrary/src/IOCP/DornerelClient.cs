@@ -46,7 +46,7 @@ namespace Dornerel.API.Library.IOCP
                 //將headerData轉成字串
                 headerMsg = Encoding.GetEncoding("big5").GetString(inMsgBytes, startIndex, headerLenth);
                 //轉為dic
-                Dictionary<uint, string> headerDic = Helper.MsgHelper.ParseMessageToDic(headerMsg);
+                Dictionary<uint, string> headerDic = MsgHelper.ParseMessageToDic(headerMsg);
 
                 //9=收到後payload的電文長度
                 if (headerDic.Count != 2 || !headerDic.TryGetValue(9, out string payLoadLenth) || !int.TryParse(payLoadLenth, out int len) || len < 1)
