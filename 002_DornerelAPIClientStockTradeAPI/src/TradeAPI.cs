@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Timers;
-using Dornerel.API.Client.Stock.TradeAPI;
 using Dornerel.API.Client.Stock.TradeAPI.RetunClass;
 using Dornerel.API.Library.Helper;
 using Dornerel.SDK.IOCPHelper;
@@ -47,12 +46,12 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         System.Timers.Timer _time_SOrd;
 
         //加解密
-        public System.Security.Cryptography.ICryptoTransform Push_Encryptor;
-        public System.Security.Cryptography.ICryptoTransform Push_Decryptor;
-        public System.Security.Cryptography.ICryptoTransform Order_Encryptor;
-        public System.Security.Cryptography.ICryptoTransform Order_Decryptor;
-        System.Security.Cryptography.ICryptoTransform InitEncryptor = MsgHelper.CreateEncryptor(MsgHelper.DefaultKey);
-        System.Security.Cryptography.ICryptoTransform InitDecryptor = MsgHelper.CreateDecryptor(MsgHelper.DefaultKey);
+        public ICryptoTransform Push_Encryptor;
+        public ICryptoTransform Push_Decryptor;
+        public ICryptoTransform Order_Encryptor;
+        public ICryptoTransform Order_Decryptor;
+        ICryptoTransform InitEncryptor = MsgHelper.CreateEncryptor(MsgHelper.DefaultKey);
+        ICryptoTransform InitDecryptor = MsgHelper.CreateDecryptor(MsgHelper.DefaultKey);
 
         //Version
         string g_Version = "";
@@ -60,7 +59,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         //簽章
         string g_SignEnhancePlainText = "";
         string g_SignEnhanceSignature = "";
-        string g_SingEnhanceCerNo = "";
+        string g_SignEnhanceCerNo = "";
 
         //個人登入資料
         string g_IDNO = "";
@@ -109,10 +108,10 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 DornerelLogger.Logger.Info($"[Login]-連線Server:{ip}");
 
                 MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] x = md5.ComputeHash(System.Text.Encoding.Default.GetBytes(password));
-                for (int i = 0; i < x.Length; i++)
+                byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(password));
+                for (int i = 0; i < hash.Length; i++)
                 {
-                    strPWD += x[i].ToString("x2");
+                    strPWD += hash[i].ToString("x2");
                 }
 
                 //初始化變數
@@ -210,10 +209,10 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 DornerelLogger.Logger.Info($"[Login]-連線Server:{ip}");
 
                 MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] x = md5.ComputeHash(System.Text.Encoding.Default.GetBytes(password));
-                for (int i = 0; i < x.Length; i++)
+                byte[] hash = md5.ComputeHash(Encoding.Default.GetBytes(password));
+                for (int i = 0; i < hash.Length; i++)
                 {
-                    strPWD += x[i].ToString("x2");
+                    strPWD += hash[i].ToString("x2");
                 }
 
                 //初始化變數
@@ -309,7 +308,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 Order_Decryptor = null;
                 g_SignEnhancePlainText = "";
                 g_SignEnhanceSignature = "";
-                g_SingEnhanceCerNo = "";
+                g_SignEnhanceCerNo = "";
                 g_dicCusAccountInfo = null;
                 g_IsLogin = false;
                 g_isCertValid = false;
@@ -332,15 +331,15 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         private bool QVersion(Version ver, out string result)
         {
             bool isSuccess = false;
-            string strOrderData = "";
-            string[] strTmp ={ "S", Convert.ToString(ver.Major), g_IDNO };
+            string strRtnContent = "";
+            string[] Parameters ={ "S", Convert.ToString(ver.Major), g_IDNO };
 
-            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", "SYS_QVersion", strTmp), out strOrderData);
+            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", "SYS_QVersion", Parameters), out strRtnContent);
             try
             {
                 if (code == "000")
                 {
-                    var ver_server = new Version(strOrderData);
+                    var ver_server = new Version(strRtnContent);
                     if (ver.CompareTo(ver_server) >= 0)
                     {
                         isSuccess = true;
@@ -353,7 +352,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 }
                 else
                 {
-                    result = strOrderData;
+                    result = strRtnContent;
                 }
             }
             catch (Exception ex)
@@ -368,32 +367,31 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         private bool QLogin(string pwd, out string result)
         {
             bool isSuccess = false;
-            string strOrderData = "";
-            string[] strTmp ={ g_IDNO, "", pwd, "S", "1" };
+            string strRtnContent = "";
+            string[] Parameters ={ g_IDNO, "", pwd, "S", "1" };
 
-            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", "SYS_Login", strTmp), out strOrderData);
+            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", "SYS_Login", Parameters), out strRtnContent);
             try
             {
                 if (code == "000")
                 {
-                    string[] rows = strOrderData.Split('\n');
+                    string[] rows = strRtnContent.Split('\n');
                     foreach (string row in rows)
                     {
                         string[] column = row.Split(',');
                         DornerelLogger.Logger.Debug($"[登入資訊]-CSEQ:{column[4]} , BHNO:{column[3]}");
 
-                        List<string> lstTmp = new List<string>();
-                        lstTmp.Add(column[2]);
-                        lstTmp.Add(column[3]);
-                        g_dicCusAccountInfo.TryAdd(column[4], lstTmp);
+                        List<string> lstAccountInfo = new List<string>();
+                        lstAccountInfo.Add(column[2]);
+                        lstAccountInfo.Add(column[3]);
+                        g_dicCusAccountInfo.TryAdd(column[4], lstAccountInfo);
                     }
                     isSuccess = true;
                     result = "成功";
                 }
                 else
                 {
-                    result = strOrderData;
-                    result = "帳號驗證:" + result;
+                    result = "帳號驗證:" + strRtnContent;
                 }
             }
             catch (Exception ex)
@@ -408,31 +406,30 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         private bool QSAccount(out string result)
         {
             bool isSuccess = false;
-            string strOrderData = "";
-            string[] strTmp ={"S", g_IDNO };
+            string strRtnContent = "";
+            string[] Parameters ={"S", g_IDNO };
 
             string function = "SYS_QAccountInfo"; //一般設定
             if (g_isVerifyMode) function = "SYS_VerifyQAccount"; //測試env設定，檔後無"+"
             if (g_isWithoutTrade) function = "SYS_VerifyQAccount"; //測試env設定，檔後無"+"
 
-            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", function, strTmp), out strOrderData);
-            string[] tmpOrderData = strOrderData.Split(',');
+            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", function, Parameters), out strRtnContent);
+            string[] column = strRtnContent.Split(',');
             try
             {
                 if (code == "000")
                 {
-                    g_SOrderSend_Port = Convert.ToUInt16(tmpOrderData[0]);
-                    g_PushServer_Port = Convert.ToUInt16(tmpOrderData[1]);
-                    g_isMulti = (tmpOrderData[6] == "Y") ? true : false;
-                    g_isSignEnhance = (tmpOrderData[7] == "Y") ? true : false;
+                    g_SOrderSend_Port = Convert.ToUInt16(column[0]);
+                    g_PushServer_Port = Convert.ToUInt16(column[1]);
+                    g_isMulti = column[6] == "Y";
+                    g_isSignEnhance = column[7] == "Y";
 
                     result = "成功";
                     isSuccess = true;
                 }
                 else
                 {
-                    result = strOrderData;
-                    result = "API帳號資訊:" + result;
+                    result = "API帳號資訊:" + strRtnContent;
                 }
             }
             catch (Exception ex)
@@ -446,25 +443,25 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         private bool QSMultiAccount(out string result)
         {
             bool isSuccess = false;
-            string strOrderData = "";
-            string[] strTmp ={ "S", g_IDNO };
+            string strRtnContent = "";
+            string[] Parameters ={ "S", g_IDNO };
 
-            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", "SYS_QMulitiAccount", strTmp), out strOrderData);
+            string code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", "SYS_QMulitiAccount", Parameters), out strRtnContent);
 
             try
             {
                 if (code == "000")
                 {
-                    string[] rows = strOrderData.Split('\n');
+                    string[] rows = strRtnContent.Split('\n');
                     foreach (string row in rows)
                     {
                         string[] column = row.Split(',');
                         DornerelLogger.Logger.Debug($"[登入資訊多帳號]-CSEQ:{column[3]} , BHNO:{column[2]}");
 
-                        List<string> lstTmp = new List<string>();
-                        lstTmp.Add(column[1]);
-                        lstTmp.Add(column[2]);
-                        g_dicCusAccountInfo.TryAdd(column[3], lstTmp);
+                        List<string> lstAccountInfo = new List<string>();
+                        lstAccountInfo.Add(column[1]);
+                        lstAccountInfo.Add(column[2]);
+                        g_dicCusAccountInfo.TryAdd(column[3], lstAccountInfo);
                     }
 
                     isSuccess = true;
@@ -478,8 +475,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 }
                 else
                 {
-                    result = strOrderData;
-                    result = "多帳號資訊:" + result;
+                    result = "多帳號資訊:" + strRtnContent;
                 }
             }
             catch (Exception ex)
@@ -573,7 +569,6 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
             Dictionary<uint, String> sRET = MsgHelper.ParseMessageToDic(strMsg);
 
-            bool isComplete = sRET.ContainsKey(59);
             if (sRET.ContainsKey(35))
             {
                 try
@@ -782,12 +777,12 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                             excReport_P.OrderID = sRET[37];
                             excReport_P.Account = sRET[1];
                             excReport_P.Symbol = sRET[55];
-                            string DayTrade = "";
-                            string Side = (sRET[54] == "B") ? "買進" : "賣出";
+                            string strDayTrade = "";
+                            string strSide = (sRET[54] == "B") ? "買進" : "賣出";
 
-                            sRET.TryGetValue(20003, out DayTrade);
+                            sRET.TryGetValue(20003, out strDayTrade);
 
-                            excReport_P.Side = (DayTrade == "Y" && Side == "賣出") ? "現賣沖" : Side;
+                            excReport_P.Side = (strDayTrade == "Y" && strSide == "賣出") ? "現賣沖" : strSide;
                             excReport_P.Price = sRET[44];
 
                             //呼叫事件
@@ -1121,7 +1116,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                     {
                         plain_text = g_SignEnhancePlainText;
                         signature_text = g_SignEnhanceSignature;
-                        cer_text = g_SingEnhanceCerNo;
+                        cer_text = g_SignEnhanceCerNo;
                     }
                     else
                     {
@@ -1131,7 +1126,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                             //將簽章內容記錄，下次紀錄用
                             g_SignEnhancePlainText = plain_text;
                             g_SignEnhanceSignature = signature_text;
-                            g_SingEnhanceCerNo = cer_text;
+                            g_SignEnhanceCerNo = cer_text;
                         }
                         else
                         {
@@ -1206,7 +1201,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                 {
                     strSignature = CAPI.CAPIGetRtnSignature();
                     string CertNo = CAPI.CAPIGetRtnCert();
-                    strCertNo = CAPI.CAPICertGetSerialNumber(CertNo, 0); ;
+                    strCertNo = CAPI.CAPICertGetSerialNumber(CertNo, 0);
                     status_code = "120";
                 }
                 else
@@ -1405,7 +1400,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
 
         #endregion
 
-        #region QuryInfo
+        #region QueryInfo
         public QueryResult QAccountsInfo()
         {
             QueryResult queryResult = new QueryResult();
@@ -1435,48 +1430,48 @@ namespace Dornerel.API.Client.Stock.TradeAPI
         {
             string[] Parameters = { branchNo, account, "", "", "" };
 
-            return Get_HttpSerivice(account, "S_QRealDelivery", Parameters);
+            return Get_HttpService(account, "S_QRealDelivery", Parameters);
         }
 
         public QueryResult QThreeDayDelivery(string branchNo, string account)
         {
             string[] Parameters = { branchNo, account };
 
-            return Get_HttpSerivice(account, "S_QThreeDayDelivery", Parameters);
+            return Get_HttpService(account, "S_QThreeDayDelivery", Parameters);
         }
 
         public QueryResult QHisDelivery(string branchNo, string account, string startDate, string endDate)
         {
             string[] Parameters = { branchNo, account, startDate, endDate, "", "", "" };
 
-            return Get_HttpSerivice(account, "S_QHisDelivery", Parameters);
+            return Get_HttpService(account, "S_QHisDelivery", Parameters);
         }
 
         public QueryResult QRealizedPL(string branchNo, string account, string startDate, string endDate)
         {
             string[] Parameters = { branchNo, account, startDate, endDate, "", "" };
 
-            return Get_HttpSerivice(account, "S_QHisPL", Parameters);
+            return Get_HttpService(account, "S_QHisPL", Parameters);
         }
 
         public QueryResult QUnrealizedPL(string branchNo, string account)
         {
             string[] Parameters = { branchNo, account, "", "" };
 
-            return Get_HttpSerivice(account, "S_QRealPL", Parameters);
+            return Get_HttpService(account, "S_QRealPL", Parameters);
         }
 
         public QueryResult QMaintain(string branchNo, string account)
         {
             string[] Parameters = { branchNo, account, "", "" };
 
-            return Get_HttpSerivice(account, "S_QMaintain", Parameters);
+            return Get_HttpService(account, "S_QMaintain", Parameters);
         }
 
-        private QueryResult Get_HttpSerivice(string account, string Token, string[] Parameters)
+        private QueryResult Get_HttpService(string account, string Token, string[] Parameters)
         {
             string function_name = ServiceHelper.StockServices[Token];
-            string strOrderData = "";
+            string strRtnContent = "";
             QueryResult queryResult = new QueryResult();
 
             DornerelLogger.Logger.Info($"[帳務查詢]-{function_name} 開始");
@@ -1503,19 +1498,19 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                     return queryResult;
                 }
 
-                string query_code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", Token, Parameters), out strOrderData);
+                string query_code = MsgHelper.ParseXML(BillCenterHelper.GetBillData(g_strServiceUrl, "API", Token, Parameters), out strRtnContent);
                 if (query_code == "000")
                 {
                     queryResult.StatusCode = 0;
                     queryResult.CodeDesc = "成功";
-                    string[] rows = strOrderData.Split('\n');
+                    string[] rows = strRtnContent.Split('\n');
                     queryResult.Rows = rows.Length;
                     queryResult.Deatils = rows;
                 }
                 else
                 {
-                    queryResult.CodeDesc = strOrderData;
-                    DornerelLogger.Logger.Error($"[帳務查詢]-{function_name} 錯誤:{strOrderData}");
+                    queryResult.CodeDesc = strRtnContent;
+                    DornerelLogger.Logger.Error($"[帳務查詢]-{function_name} 錯誤:{strRtnContent}");
                 }
 
                 BeforeQueryTime = CurrentQueryTime;
@@ -1645,7 +1640,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                     {
                         plain_text = g_SignEnhancePlainText;
                         signature_text = g_SignEnhanceSignature;
-                        cer_text = g_SingEnhanceCerNo;
+                        cer_text = g_SignEnhanceCerNo;
                     }
                     else
                     {
@@ -1655,7 +1650,7 @@ namespace Dornerel.API.Client.Stock.TradeAPI
                             //將簽章內容記錄，下次紀錄用
                             g_SignEnhancePlainText = plain_text;
                             g_SignEnhanceSignature = signature_text;
-                            g_SingEnhanceCerNo = cer_text;
+                            g_SignEnhanceCerNo = cer_text;
                         }
                         else
                         {
